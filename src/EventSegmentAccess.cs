@@ -1,12 +1,9 @@
 using System.Buffers.Binary;
 using System.IO;
 using System.Text;
-using Robotico.Result.Common.Time.Abstractions.SelroRo.Model;
-using Robotico.Result.Common.Time.Implementations.SelroRo.Storage.Tick;
 using LorrovexWire;
 using LorrovexWire.Hashing;
 using Robotico.Result;
-using Robotico.Result.Common.Time.Errors;
 
 namespace SelroRo.Storage;
 

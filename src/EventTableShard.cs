@@ -1,5 +1,5 @@
 using System.Collections.Immutable;
-using MishimaWire;
+using LorrovexWire;
 using Robotico.Result;
 
 namespace SelroRo.Storage;
@@ -79,7 +79,7 @@ internal sealed class EventTableShard
     /// <summary>
     /// Null cells pass whatever the field type; the cell count must equal the field count exactly.
     /// </summary>
-    public Result ValidateCells(ImmutableArray<MishimaCellValue> cells)
+    public Result ValidateCells(ImmutableArray<LorrovexCellValue> cells)
     {
         if (cells.Length != Schema.Fields.Length)
         {
@@ -104,7 +104,7 @@ internal sealed class EventTableShard
     /// The id is consumed before ApplyAppend runs, so a failed apply leaves a gap in ids rather
     /// than reusing one.
     /// </summary>
-    public Result<ulong> TryAppend(long timestampUnixNanos, ImmutableArray<MishimaCellValue> cells)
+    public Result<ulong> TryAppend(long timestampUnixNanos, ImmutableArray<LorrovexCellValue> cells)
     {
         var validated = ValidateCells(cells);
         if (validated.IsError(out var validatedError))
@@ -158,7 +158,7 @@ internal sealed class EventTableShard
     /// Also used by WAL replay with an id chosen elsewhere; the counter moves to eventId + 1 when
     /// that is higher, e.g. id 41 when the counter is 10 makes it 42.
     /// </summary>
-    public Result ApplyAppend(ulong eventId, long timestampUnixNanos, ImmutableArray<MishimaCellValue> cells)
+    public Result ApplyAppend(ulong eventId, long timestampUnixNanos, ImmutableArray<LorrovexCellValue> cells)
     {
         var validated = ValidateCells(cells);
         if (validated.IsError(out var validatedError))
@@ -581,7 +581,7 @@ internal sealed class EventTableShard
         }
     }
 
-    private static bool TryGetString(MishimaCellValue cell, out string? text)
+    private static bool TryGetString(LorrovexCellValue cell, out string? text)
     {
         if (cell.IsNull)
         {
@@ -589,13 +589,13 @@ internal sealed class EventTableShard
             return false;
         }
 
-        if (cell.WireType == MishimaWireType.String)
+        if (cell.WireType == LorrovexWireType.String)
         {
             text = cell.GetUtf8String();
             return true;
         }
 
-        if (cell.WireType == MishimaWireType.JsonString)
+        if (cell.WireType == LorrovexWireType.Json)
         {
             text = cell.GetJsonUtf8String();
             return true;

@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 using System.Collections.Immutable;
 using System.IO;
 using System.Text;
-using MishimaWire;
+using LorrovexWire;
 using Robotico.Result;
 
 namespace SelroRo.Storage;
@@ -54,7 +54,7 @@ internal static class EventWalCodec
                 var name = reader.ReadString();
                 // Enum values are cast without range checks, so an unknown wire type or index kind
                 // passes through decoding.
-                var wireType = (MishimaWireType)reader.ReadUInt16();
+                var wireType = (LorrovexWireType)reader.ReadUInt16();
                 var indexKind = (EventFieldIndexKind)reader.ReadByte();
                 fields.Add(new EventFieldSpec(name, wireType, indexKind));
             }
@@ -76,9 +76,9 @@ internal static class EventWalCodec
         ulong eventId,
         long timestampUnixNanos,
         EventTableSchema schema,
-        ImmutableArray<MishimaCellValue> cells)
+        ImmutableArray<LorrovexCellValue> cells)
     {
-        var slabEncoded = MishimaSlabV2Codec.TryEncodeRowBody(schema.TypeDescriptor, cells);
+        var slabEncoded = LorrovexSlabV2Codec.TryEncodeRowBody(schema.TypeDescriptor, cells);
         if (slabEncoded.IsSuccess(out var slab, out var slabError))
         {
             var envelope = new byte[28 + slab.Length];
@@ -122,7 +122,7 @@ internal static class EventWalCodec
     public static Result<byte[]> TryEncodeAppendBatch(
         EventTableId tableId,
         EventTableSchema schema,
-        ReadOnlySpan<(ulong EventId, long TimestampUnixNanos, ImmutableArray<MishimaCellValue> Cells)> rows)
+        ReadOnlySpan<(ulong EventId, long TimestampUnixNanos, ImmutableArray<LorrovexCellValue> Cells)> rows)
     {
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream, Encoding.UTF8, leaveOpen: true);
@@ -131,7 +131,7 @@ internal static class EventWalCodec
         foreach (var row in rows)
         {
             // One failing row fails the whole batch, and no partial payload is returned.
-            var slabEncoded = MishimaSlabV2Codec.TryEncodeRowBody(schema.TypeDescriptor, row.Cells);
+            var slabEncoded = LorrovexSlabV2Codec.TryEncodeRowBody(schema.TypeDescriptor, row.Cells);
             if (!slabEncoded.IsSuccess(out var slab, out var slabError))
             {
                 return Result.Error<byte[]>(slabError!);

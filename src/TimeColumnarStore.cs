@@ -1,10 +1,8 @@
 using System.Buffers.Binary;
-using SelroRo.Abstractions;
 using SelroRo.Model;
 using LorrovexWire.IO;
 using Robotico.Result;
 using Robotico.Result.Errors;
-using Robotico.Result.Extensions;
 
 namespace SelroRo.Storage;
 
