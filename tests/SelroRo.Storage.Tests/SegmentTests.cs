@@ -1,7 +1,5 @@
-using LorrovexWire;
 using LorrovexWire.IO;
-using Robotico.Result;
-using Robotico.Result.Errors;
+using static SelroRo.Storage.Tests.TestFiles;
 
 namespace SelroRo.Storage.Tests;
 
@@ -12,18 +10,6 @@ public sealed class SegmentTests : IDisposable
     private readonly SegmentByteTracker _bodies = new();
 
     public void Dispose() => _dir.Dispose();
-
-    private static T Ok<T>(Result<T> result)
-    {
-        Assert.True(result.IsSuccess(out T value, out IError? error), error?.Message);
-        return value;
-    }
-
-    private static string Code<T>(Result<T> result)
-    {
-        Assert.False(result.IsSuccess(out _, out IError? error));
-        return error.Code;
-    }
 
     /// <summary>
     /// 9000 rows at times 1000 + i; host cycles a/b/c; row 5 has a null path; row 8999 alone says "disk full".

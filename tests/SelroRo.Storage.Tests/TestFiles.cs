@@ -1,4 +1,6 @@
 using LorrovexWire;
+using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace SelroRo.Storage.Tests;
 
@@ -28,6 +30,23 @@ internal sealed class TestFiles : IDisposable
         path is null ? LorrovexCellValue.Null : LorrovexCellValue.FromJson(path),
         LorrovexCellValue.FromInt64(code),
     ];
+
+    public static T Ok<T>(Result<T> result)
+    {
+        Assert.True(result.IsSuccess(out T value, out IError? error), error?.Message);
+        return value;
+    }
+
+    public static void Ok(Result result) => Assert.False(result.IsError(out IError? error), error?.Message);
+
+    /// <summary>
+    /// The code of a result that must be an error.
+    /// </summary>
+    public static string Code(Result result)
+    {
+        Assert.True(result.IsError(out IError? error));
+        return error.Code;
+    }
 
     public void Dispose()
     {
