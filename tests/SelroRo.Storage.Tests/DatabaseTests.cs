@@ -249,22 +249,23 @@ public sealed class DatabaseTests : IDisposable
     public void A_version_3_primary_opens_and_is_rewritten_as_version_4()
     {
         var shard = new SeriesShard(new SeriesId(1), Key("cpu", "a"));
-        shard.LoadSamples([new SamplePoint(1, 10), new SamplePoint(2, 20)]);
+        shard.LoadSamples(Enumerable.Range(1, 20).Select(ts => new SamplePoint(ts, ts * 10)));
         var table = new EventTableShard(new EventTableId(1), Schema());
         table.LoadEvents([new WideEventRecord(1, 5, Cells("a", "disk full", "/x", 1)), new WideEventRecord(2, 6, Cells("b", "ok", null, 2))]);
         Directory.CreateDirectory(Path.GetDirectoryName(Primary)!);
         File.WriteAllBytes(Primary, TimePrimaryCodec.Encode(2, [shard], 2, [table]));
 
-        using (var db = Open())
+        // Twenty samples are over the small budget, so opening seals them while the catalog is held.
+        using (var db = Open(Small))
         {
-            Assert.Equal([new SamplePoint(1, 10), new SamplePoint(2, 20)], Ok(db.QueryRange(new SeriesId(1), 0, 10, 10)));
+            Assert.Equal([new SamplePoint(1, 10), new SamplePoint(2, 20)], Ok(db.QueryRange(new SeriesId(1), 0, 3, 10)));
             Ok(db.Checkpoint());
             Assert.Equal(4, Ok(TimePrimaryCodec.Decode(File.ReadAllBytes(Primary))).FormatVersion);
         }
 
         using var reopened = Open();
         Assert.Equal(new SeriesId(1), Ok(reopened.FindSeries(Key("cpu", "a"))));
-        Assert.Equal(20, Ok(reopened.Last(new SeriesId(1)))!.Value.Value);
+        Assert.Equal(200, Ok(reopened.Last(new SeriesId(1)))!.Value.Value);
         Assert.Equal([2UL], Ok(reopened.LookupInverted(new EventTableId(1), 0, "b", 10)).Select(e => e.EventId));
         Assert.Equal(3UL, Ok(reopened.AppendEvent(new EventTableId(1), 7, Cells("c", "x", null, 3))));
     }
