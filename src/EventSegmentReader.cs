@@ -86,9 +86,10 @@ internal static class EventSegmentReader
         int statIndex = fieldOrdinal + 1;
         for (int i = 0; i < block.GranuleCount; i++)
         {
-            // Only Utf8 stat columns can rule out a text match; any other kind, or an ordinal past
-            // the stat columns, forces the granule to be read.
-            if (statIndex < block.Kinds.Length && block.Kinds[statIndex] == GranuleSkipBlock.Kind.Utf8 && block.RejectsUtf8(i, statIndex, query, substring: true)) continue;
+            // Only the Utf8 stat column of an n-gram field can rule out a text match, since n-gram
+            // search is an ordinal substring test while token search lowercases and splits the
+            // query; any other field, or an ordinal past the stat columns, forces the granule to be read.
+            if (statIndex < block.Kinds.Length && block.Kinds[statIndex] == GranuleSkipBlock.Kind.Utf8 && schema.Fields[fieldOrdinal].IndexKind == EventFieldIndexKind.Ngram && block.RejectsUtf8(i, statIndex, query, substring: true)) continue;
             // The limit applies per granule here, so the combined hit list can hold more than
             // limit entries.
             Result<IReadOnlyList<EventSearchHit>> loaded = ReadBody(files, segmentPath, block, i, bodies, bytes => EventSegmentAccess.Search(schema, bytes, fieldOrdinal, query, limit));

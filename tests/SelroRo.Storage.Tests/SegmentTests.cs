@@ -67,6 +67,19 @@ public sealed class SegmentTests : IDisposable
     }
 
     [Fact]
+    public void Token_search_is_not_pruned_by_a_granule_whose_rows_share_one_text()
+    {
+        var schema = TestFiles.Schema();
+        var path = _dir.File("one.mtseg");
+        SegmentFileSet.Write(_files, path, EventSegmentWriter.Create(schema, [new WideEventRecord(1, 5, TestFiles.Cells("a", "Disk FULL", "/x/y", 1))]));
+        var header = _files.ReadAllBytes(path);
+
+        Assert.Single(Ok(EventSegmentReader.Search(_files, path, header, schema, 1, "full", 10, _bodies)));
+        Assert.Single(Ok(EventSegmentReader.Search(_files, path, header, schema, 2, "x/", 10, _bodies)));
+        Assert.Empty(Ok(EventSegmentReader.Search(_files, path, header, schema, 2, "X/", 10, _bodies)));
+    }
+
+    [Fact]
     public void Metric_granules_ruled_out_by_statistics_are_not_read()
     {
         // Series 1 fills granule 0 and series 2 and 3 granule 1 (rows sort by series, then time).
