@@ -186,6 +186,24 @@ public sealed class DatabaseTests : IDisposable
         AssertEventReads(reopened, table);
     }
 
+    [Fact]
+    public void A_late_event_joins_its_sealed_segment_and_survives_replay()
+    {
+        EventTableId table;
+        using (var db = Open(Small))
+        {
+            table = Ok(db.RegisterEventTable(Schema()));
+            for (var i = 1; i <= 6; i++) Ok(db.AppendEvent(table, i * 10, Cells("h" + i, "m", null, i)));
+            Ok(db.AppendEvent(table, 35, Cells("late", "late one", null, 35)));
+            Assert.Equal(7, db.GetStats().SealedEventCount);
+            Assert.Equal(0, db.GetStats().ActiveEventCount);
+        }
+
+        using var reopened = Open(Small);
+        Assert.Equal([10L, 20, 30, 35, 40, 50, 60], Ok(reopened.QueryEvents(table, 0, 100, 100)).Select(e => e.TimestampUnixNanos));
+        Assert.Equal([7UL], Ok(reopened.LookupInverted(table, 0, "late", 10)).Select(e => e.EventId));
+    }
+
     private static void AssertEventReads(TimeDatabase db, EventTableId table)
     {
         Assert.Equal(Enumerable.Range(1, 9).Select(i => (ulong)i), Ok(db.QueryEvents(table, 0, 1000, 100)).Select(e => e.EventId));
