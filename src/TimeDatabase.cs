@@ -205,11 +205,11 @@ public sealed class TimeDatabase : IDisposable
             if (!Engine.TryPeekNextEventId(tableId).IsSuccess(out ulong first, out IError? error)) return Result.Error<IReadOnlyList<ulong>>(error);
             foreach (var row in events)
                 if (Engine.TryValidateEventCells(tableId, row.Cells).IsError(out error)) return Result.Error<IReadOnlyList<ulong>>(error);
-            var rows = events.Select((row, index) => (first + (ulong)index, row.TimestampUnixNanos, row.Cells)).ToArray();
+            var rows = events.Select((row, index) => (EventId: first + (ulong)index, row.TimestampUnixNanos, row.Cells)).ToArray();
             if (!EventWalCodec.TryEncodeAppendBatch(tableId, Engine.TryGetEventSchema(tableId)!, rows).IsSuccess(out byte[] payload, out error))
                 return Result.Error<IReadOnlyList<ulong>>(error);
             Result written = Log(TimeWalOp.AppendEventBatch, payload);
-            return written.IsError(out error) ? Result.Error<IReadOnlyList<ulong>>(error) : Result.Success<IReadOnlyList<ulong>>(rows.Select(static row => row.Item1).ToArray());
+            return written.IsError(out error) ? Result.Error<IReadOnlyList<ulong>>(error) : Result.Success<IReadOnlyList<ulong>>(rows.Select(static row => row.EventId).ToArray());
         }
     }
 
