@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using LorrovexWire.Hashing;
 using Robotico.Result;
 
 namespace SelroRo.Storage;
@@ -73,16 +72,15 @@ internal static class EventPostingCodec
     }
 
     /// <summary>
-    /// Checks the file's CRC and reads the timestamp and offset columns; a damaged or truncated
-    /// file is a format error.
+    /// Reads the timestamp and offset columns; a truncated block or an offset outside the rows is
+    /// a format error. The CRC is not checked again: the readers compare it with the granule's or
+    /// the catalog's before the bytes reach here.
     /// </summary>
     public static Result<EventColumn> TryReadColumn(byte[] bytes)
     {
         ArgumentNullException.ThrowIfNull(bytes);
         if (bytes.Length < RowsStart + 4 + CrcByteLength) return Result.Error<EventColumn>(TimeErrors.Format("Event segment is too short."));
         var body = bytes.AsSpan(0, bytes.Length - CrcByteLength);
-        if (LorrovexIeeeCrc32.Compute(body) != BinaryPrimitives.ReadUInt32LittleEndian(bytes.AsSpan(body.Length)))
-            return Result.Error<EventColumn>(TimeErrors.Format("Event segment CRC mismatch."));
 
         var count = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(RowCountOffset, 4));
         var start = BinaryPrimitives.ReadInt32LittleEndian(body[^4..]);
