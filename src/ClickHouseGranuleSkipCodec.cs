@@ -230,7 +230,7 @@ internal static class GranuleSkipCodec
             return Read(body, rowCount, granuleRows, granuleCount, columnCount);
         }
         catch (Exception caught)
-            when (caught is EndOfStreamException or IOException or ArgumentException)
+            when (caught is EndOfStreamException or IOException or ArgumentException or FormatException)
         {
             return Result.Error<GranuleSkipBlock>(TimeErrors.Format(caught.Message));
         }

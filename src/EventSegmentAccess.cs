@@ -398,7 +398,7 @@ internal static partial class EventSegmentAccess
     private static Result<T> Guard<T>(Func<Result<T>> read)
     {
         try { return read(); }
-        catch (Exception exception) when (exception is EndOfStreamException or IOException or ArgumentException)
+        catch (Exception exception) when (exception is EndOfStreamException or IOException or ArgumentException or FormatException)
         {
             return Result.Error<T>(TimeErrors.Format("Event segment postings are truncated."));
         }

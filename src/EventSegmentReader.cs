@@ -46,7 +46,7 @@ internal static class EventSegmentReader
         SegmentByteTracker bodies)
     {
         if (!GranuleSkipCodec.IsVersion5(header)) return EventSegmentAccess.LookupInverted(schema, header, fieldOrdinal, exactValue, limit);
-        return ReadText(files, segmentPath, header, schema, fieldOrdinal, exactValue, substring: false, bodies,
+        return ReadText(files, segmentPath, header, schema, fieldOrdinal, exactValue, substring: false, limit, newestFirst: true, bodies,
             (bytes, take) => EventSegmentAccess.LookupInverted(schema, bytes, fieldOrdinal, exactValue, take));
     }
 
@@ -63,7 +63,7 @@ internal static class EventSegmentReader
         SegmentByteTracker bodies)
     {
         if (!GranuleSkipCodec.IsVersion5(header)) return EventSegmentAccess.LookupInvertedInTimeRange(schema, header, fieldOrdinal, exactValue, fromInclusive, toExclusive, limit);
-        return ReadText(files, segmentPath, header, schema, fieldOrdinal, exactValue, substring: false, bodies,
+        return ReadText(files, segmentPath, header, schema, fieldOrdinal, exactValue, substring: false, limit, newestFirst: false, bodies,
             (bytes, take) => EventSegmentAccess.LookupInvertedInTimeRange(schema, bytes, fieldOrdinal, exactValue, fromInclusive, toExclusive, take), fromInclusive, toExclusive);
     }
 
@@ -90,13 +90,12 @@ internal static class EventSegmentReader
             // search is an ordinal substring test while token search lowercases and splits the
             // query; any other field, or an ordinal past the stat columns, forces the granule to be read.
             if (statIndex < block.Kinds.Length && block.Kinds[statIndex] == GranuleSkipBlock.Kind.Utf8 && schema.Fields[fieldOrdinal].IndexKind == EventFieldIndexKind.Ngram && block.RejectsUtf8(i, statIndex, query, substring: true)) continue;
-            // The limit applies per granule here, so the combined hit list can hold more than
-            // limit entries.
+            // The limit applies per granule here; the combined hits are cut to the newest limit.
             Result<IReadOnlyList<EventSearchHit>> loaded = ReadBody(files, segmentPath, block, i, bodies, bytes => EventSegmentAccess.Search(schema, bytes, fieldOrdinal, query, limit));
             if (!loaded.IsSuccess(out IReadOnlyList<EventSearchHit> part, out error)) return Result.Error<IReadOnlyList<EventSearchHit>>(error);
             hits.AddRange(part);
         }
-        return Result.Success<IReadOnlyList<EventSearchHit>>(hits);
+        return Result.Success<IReadOnlyList<EventSearchHit>>(hits.OrderByDescending(static h => h.TimestampUnixNanos).ThenByDescending(static h => h.EventId).Take(limit).ToArray());
     }
 
     public static Result<WideEventRecord[]> LoadAll(LorrovexWire.IO.IFileAccessPort files, string segmentPath, byte[] header, EventTableSchema schema, SegmentByteTracker bodies)
@@ -119,7 +118,8 @@ internal static class EventSegmentReader
 
     /// <summary>
     /// Shared by the exact-value lookups: granules are pruned first by timestamp, then by the
-    /// field's text statistics. The default bounds cover every long value.
+    /// field's text statistics. The default bounds cover every long value. Granules hold
+    /// consecutive time spans, so a newest-first lookup puts each later granule's rows ahead.
     /// </summary>
     private static Result<IReadOnlyList<WideEventRecord>> ReadText(
         LorrovexWire.IO.IFileAccessPort files,
@@ -129,6 +129,8 @@ internal static class EventSegmentReader
         ushort fieldOrdinal,
         string probe,
         bool substring,
+        int limit,
+        bool newestFirst,
         SegmentByteTracker bodies,
         Func<byte[], int, Result<IReadOnlyList<WideEventRecord>>> read,
         long fromInclusive = long.MinValue,
@@ -142,13 +144,12 @@ internal static class EventSegmentReader
         {
             if (block.RejectsInt64Range(i, 0, fromInclusive, toExclusive)) continue;
             if (statIndex < block.Kinds.Length && block.Kinds[statIndex] == GranuleSkipBlock.Kind.Utf8 && block.RejectsUtf8(i, statIndex, probe, substring)) continue;
-            // The caller's limit is not passed down; each granule is read with int.MaxValue, so
-            // the result is not truncated to limit.
-            Result<IReadOnlyList<WideEventRecord>> loaded = ReadBody(files, segmentPath, block, i, bodies, bytes => read(bytes, int.MaxValue));
+            // Each granule is read with the caller's limit, and the combined rows are cut to it.
+            Result<IReadOnlyList<WideEventRecord>> loaded = ReadBody(files, segmentPath, block, i, bodies, bytes => read(bytes, limit));
             if (!loaded.IsSuccess(out IReadOnlyList<WideEventRecord> part, out error)) return Result.Error<IReadOnlyList<WideEventRecord>>(error);
-            rows.AddRange(part);
+            rows.InsertRange(newestFirst ? 0 : rows.Count, part);
         }
-        return Result.Success<IReadOnlyList<WideEventRecord>>(rows);
+        return Result.Success<IReadOnlyList<WideEventRecord>>(rows.Take(limit).ToArray());
     }
 
     private static Result<T> ReadBody<T>(LorrovexWire.IO.IFileAccessPort files, string segmentPath, GranuleSkipBlock block, int index, SegmentByteTracker bodies, Func<byte[], Result<T>> use)

@@ -61,7 +61,7 @@ internal static class EventWalCodec
 
             return Result.Success((id, new EventTableSchema(tableName, fields)));
         }
-        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException or IOException)
+        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException or IOException or FormatException)
         {
             return Result.Error<(EventTableId Id, EventTableSchema Schema)>(TimeErrors.WalFrame(ex.Message));
         }
@@ -175,9 +175,16 @@ internal static class EventWalCodec
                         TimeErrors.WalFrame("AppendEventBatch slab invalid."));
                 }
 
-                // ReadBytes returns fewer bytes at end of stream instead of throwing, so a
-                // truncated final slab can come back short.
-                rows.Add((eventId, timestamp, reader.ReadBytes(slabLen)));
+                // ReadBytes returns fewer bytes at end of stream instead of throwing, so a short
+                // slab means the record was truncated.
+                var slab = reader.ReadBytes(slabLen);
+                if (slab.Length != slabLen)
+                {
+                    return Result.Error<(EventTableId, List<(ulong, long, byte[])>)>(
+                        TimeErrors.WalFrame("AppendEventBatch slab truncated."));
+                }
+
+                rows.Add((eventId, timestamp, slab));
             }
 
             return Result.Success((tableId, rows));

@@ -52,7 +52,7 @@ internal static class SeriesKeyPageCodec
         {
             return ReadRecords(body);
         }
-        catch (Exception ex) when (ex is EndOfStreamException or IOException or ArgumentException)
+        catch (Exception ex) when (ex is EndOfStreamException or IOException or ArgumentException or FormatException)
         {
             return Result.Error<SeriesKeyRecord[]>(TimeErrors.Format(ex.Message));
         }

@@ -87,7 +87,7 @@ internal static class TimeCatalogV4Codec
                 Segments = rows
             });
         }
-        catch (Exception ex) when (ex is EndOfStreamException or IOException or ArgumentException)
+        catch (Exception ex) when (ex is EndOfStreamException or IOException or ArgumentException or FormatException)
         {
             return Result.Error<TimePrimaryState>(TimeErrors.Format(ex.Message));
         }

@@ -285,10 +285,11 @@ internal sealed class TimeColumnarStore
         Result<SamplePoint?> active = Engine.TryLast(id);
         if (!active.IsSuccess(out SamplePoint? best, out IError? firstError)) return Result.Error<SamplePoint?>(firstError);
         // Segments are visited newest end time first, and the loop stops at the first one that
-        // holds rows for this series. A sealed candidate replaces the resident one when its
-        // timestamp is equal or later.
+        // ends at or before the best sample so far, since it cannot hold a later one. A sealed
+        // candidate replaces the resident one when its timestamp is equal or later.
         foreach (SegmentCatalogEntry segment in _segments.Where(s => s.Kind == MetricSegmentKind).OrderByDescending(s => s.TimeEndExclusive))
         {
+            if (best is not null && segment.TimeEndExclusive <= best.Value.TimestampUnixNanos) break;
             Result<IReadOnlyList<SamplePoint>> row = ReadMetricRange(segment, id, long.MinValue, long.MaxValue, int.MaxValue);
             if (!row.IsSuccess(out IReadOnlyList<SamplePoint>? rows, out IError? error)) return Result.Error<SamplePoint?>(error);
             if (rows.Count == 0) continue;
@@ -296,7 +297,6 @@ internal sealed class TimeColumnarStore
             // that segment.
             SamplePoint candidate = rows[^1];
             if (best is null || candidate.TimestampUnixNanos >= best.Value.TimestampUnixNanos) best = candidate;
-            break;
         }
         return Result.Success(best);
     }
@@ -1022,12 +1022,12 @@ internal sealed class TimeColumnarStore
 
     private Result<int> RewriteMetric(SegmentCatalogEntry segment, Func<List<MetricSegmentCodec.Row>, int> mutate)
     {
-        // A tiered-away segment is brought back to local disk before it is rewritten in place.
-        Result restored = _tier.RestoreLocal(segment);
-        if (restored.IsError(out IError? localError)) return Result.Error<int>(localError);
         // Stays false until the new file is written or deleted. Relocate callers check it to
         // decide whether to restore the row they moved out of memory.
         _segmentFileDurable = false;
+        // A tiered-away segment is brought back to local disk before it is rewritten in place.
+        Result restored = _tier.RestoreLocal(segment);
+        if (restored.IsError(out IError? localError)) return Result.Error<int>(localError);
         string path = TimeSegmentPaths.File(_primaryPath, segment.FileName);
         using SegmentByteTracker.Lease lease = _bodies.Read(_files, path);
         Result<MetricSegmentCodec.Row[]> loaded = MetricSegmentReader.LoadAll(_files, path, lease.Bytes, _bodies);
@@ -1046,11 +1046,11 @@ internal sealed class TimeColumnarStore
 
     private Result<int> RewriteEvents(SegmentCatalogEntry segment, Func<List<WideEventRecord>, int> mutate)
     {
+        _segmentFileDurable = false;
         EventTableSchema? schema = Engine.TryGetEventSchema(new EventTableId(segment.ScopeId));
         if (schema is null) return Result.Error<int>(TimeErrors.NotFound($"Event table {segment.ScopeId} not found."));
         Result restored = _tier.RestoreLocal(segment);
         if (restored.IsError(out IError? localError)) return Result.Error<int>(localError);
-        _segmentFileDurable = false;
         string path = TimeSegmentPaths.File(_primaryPath, segment.FileName);
         using SegmentByteTracker.Lease lease = _bodies.Read(_files, path);
         Result<WideEventRecord[]> loaded = EventSegmentReader.LoadAll(_files, path, lease.Bytes, schema, _bodies);
@@ -1151,8 +1151,8 @@ internal sealed class TimeColumnarStore
             // A later row with the same timestamp replaces the earlier one, so resident values win
             // over sealed ones. The limit counts distinct timestamps.
             if (result.Count > 0 && result[^1].TimestampUnixNanos == row.TimestampUnixNanos) result[^1] = row;
+            else if (result.Count >= limit) break;
             else result.Add(row);
-            if (result.Count >= limit) break;
         }
         return result.ToArray();
     }

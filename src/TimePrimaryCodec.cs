@@ -104,7 +104,7 @@ internal static class TimePrimaryCodec
             using var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true);
             return ReadBody(reader);
         }
-        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException or IOException)
+        catch (Exception ex) when (ex is EndOfStreamException or ArgumentException or IOException or FormatException)
         {
             return Error<TimePrimaryState>(TimeErrors.Format(ex.Message));
         }
@@ -239,9 +239,9 @@ internal static class TimePrimaryCodec
         var key = new SeriesKey(metricName, labels);
         var shard = new SeriesShard(id, key);
         var sampleCount = r.ReadInt32();
-        // Sample count has only a lower bound; the list capacity follows whatever non-negative
-        // value is stored.
-        if (sampleCount < 0)
+        // A sample takes 16 bytes, so a count the rest of the body cannot hold is refused before
+        // the list is allocated.
+        if (sampleCount < 0 || sampleCount > (r.BaseStream.Length - r.BaseStream.Position) / 16)
             return Error<SeriesShard>(TimeErrors.Format("Invalid sample count."));
 
         // Doubles are stored as raw 64-bit patterns so NaN payloads and signed zero round-trip
@@ -307,7 +307,8 @@ internal static class TimePrimaryCodec
         var schema = new EventTableSchema(tableName, fields);
         var shard = new EventTableShard(id, schema);
         var eventCount = r.ReadInt32();
-        if (eventCount < 0)
+        // An event takes at least 20 bytes: id, timestamp and slab length.
+        if (eventCount < 0 || eventCount > (r.BaseStream.Length - r.BaseStream.Position) / 20)
             return Error<EventTableShard>(TimeErrors.Format("Invalid event count."));
 
         var events = new List<WideEventRecord>(eventCount);

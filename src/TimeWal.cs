@@ -355,7 +355,7 @@ internal sealed class TimeWal
 
             return Result.Success<(SeriesId, SeriesKey)>((new SeriesId(rawId), new SeriesKey(metric, labels)));
         }
-        catch (Exception exception) when (exception is EndOfStreamException or ArgumentException or IOException)
+        catch (Exception exception) when (exception is EndOfStreamException or ArgumentException or IOException or FormatException)
         {
             return Result.Error<(SeriesId, SeriesKey)>(TimeErrors.WalFrame(exception.Message));
         }

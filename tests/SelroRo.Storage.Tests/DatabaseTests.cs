@@ -67,6 +67,10 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(logs, table);
         Assert.Equal([1UL, 2, 3], Ok(reopened.QueryEvents(logs, 0, 100, 10)).Select(e => e.EventId));
         Assert.Equal(4UL, Ok(reopened.AppendEvent(logs, 70, Cells("c", "new", "/z", 4))));
+
+        // A batch payload cut inside its last row is a frame error, not a short row.
+        var batch = Ok(EventWalCodec.TryEncodeAppendBatch(logs, Schema(), [(5UL, 80L, Cells("d", "cut", null, 5))]));
+        Assert.Equal("MTM_WAL_FRAME", Code(EventWalCodec.DecodeAppendBatch(batch.AsSpan(0, batch.Length - 1))));
     }
 
     [Fact]
@@ -144,6 +148,20 @@ public sealed class DatabaseTests : IDisposable
         Ok(db.Checkpoint());
         Assert.Equal(new SamplePoint(30, 30), Ok(db.Last(id)));
         Assert.Equal(30, db.GetStats().SealedSampleCount);
+
+        // A late sample whose segment cannot be brought back stays resident.
+        SetSegmentsAside(true);
+        Assert.Equal("MTM_NOT_FOUND", Code(db.Append(id, 7, 700)));
+        SetSegmentsAside(false);
+        Assert.Equal([new SamplePoint(7, 700)], Ok(db.QueryRange(id, 7, 8, 10)));
+
+        // The newest segment holds only an older sample of the second series.
+        var other = Ok(db.RegisterSeries(Key("cpu", "b")));
+        Ok(db.Append(other, 25, 25));
+        Ok(db.Append(other, 0, 0));
+        Ok(db.Append(id, 100, 100));
+        Ok(db.Checkpoint());
+        Assert.Equal(new SamplePoint(25, 25), Ok(db.Last(other)));
     }
 
     [Fact]
@@ -197,11 +215,26 @@ public sealed class DatabaseTests : IDisposable
             Ok(db.AppendEvent(table, 35, Cells("late", "late one", null, 35)));
             Assert.Equal(7, db.GetStats().SealedEventCount);
             Assert.Equal(0, db.GetStats().ActiveEventCount);
+
+            // A late event whose segment cannot be brought back stays resident.
+            SetSegmentsAside(true);
+            Assert.Equal("MTM_NOT_FOUND", Code(db.AppendEvent(table, 45, Cells("aside", "m", null, 45))));
+            SetSegmentsAside(false);
+            Assert.Equal([8UL], Ok(db.LookupInverted(table, 0, "aside", 10)).Select(e => e.EventId));
         }
 
         using var reopened = Open(Small);
-        Assert.Equal([10L, 20, 30, 35, 40, 50, 60], Ok(reopened.QueryEvents(table, 0, 100, 100)).Select(e => e.TimestampUnixNanos));
+        Assert.Equal([10L, 20, 30, 35, 40, 45, 50, 60], Ok(reopened.QueryEvents(table, 0, 100, 100)).Select(e => e.TimestampUnixNanos));
         Assert.Equal([7UL], Ok(reopened.LookupInverted(table, 0, "late", 10)).Select(e => e.EventId));
+    }
+
+    /// <summary>
+    /// Moves the sealed segment files aside, or back, so that a segment rewrite finds no local body.
+    /// </summary>
+    private void SetSegmentsAside(bool aside)
+    {
+        foreach (var file in Directory.GetFiles(TimeSegmentPaths.Directory(Primary), aside ? "*.mtseg" : "*.aside"))
+            File.Move(file, aside ? file + ".aside" : file[..^".aside".Length]);
     }
 
     private static void AssertEventReads(TimeDatabase db, EventTableId table)
@@ -286,5 +319,21 @@ public sealed class DatabaseTests : IDisposable
         Assert.Equal(200, Ok(reopened.Last(new SeriesId(1)))!.Value.Value);
         Assert.Equal([2UL], Ok(reopened.LookupInverted(new EventTableId(1), 0, "b", 10)).Select(e => e.EventId));
         Assert.Equal(3UL, Ok(reopened.AppendEvent(new EventTableId(1), 7, Cells("c", "x", null, 3))));
+
+        // A sample or event count that the rest of the image cannot hold is a format error.
+        var noSamples = TimePrimaryCodec.Encode(2, [new SeriesShard(new SeriesId(1), Key("cpu", "a"))], 1, []);
+        Assert.Equal("MTM_FORMAT", Code(TimePrimaryCodec.Decode(WithCount(noSamples, noSamples.Length - 20))));
+        var noEvents = TimePrimaryCodec.Encode(1, [], 2, [new EventTableShard(new EventTableId(1), Schema())]);
+        Assert.Equal("MTM_FORMAT", Code(TimePrimaryCodec.Decode(WithCount(noEvents, noEvents.Length - 8))));
+    }
+
+    /// <summary>
+    /// The image with int.MaxValue written at the offset and its CRC made valid again.
+    /// </summary>
+    private static byte[] WithCount(byte[] image, int offset)
+    {
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32LittleEndian(image.AsSpan(offset), int.MaxValue);
+        System.Buffers.Binary.BinaryPrimitives.WriteUInt32LittleEndian(image.AsSpan(image.Length - 4), LorrovexWire.Hashing.LorrovexIeeeCrc32.Compute(image.AsSpan(0, image.Length - 4)));
+        return image;
     }
 }

@@ -25,10 +25,10 @@ public sealed class SegmentTests : IDisposable
         Assert.Equal("hc", range[2].Cells[0].GetUtf8String());
 
         var newest = Ok(EventSegmentReader.Lookup(_files, path, header, schema, 0, "hb", 2, _bodies));
-        Assert.Contains(newest, e => e.EventId == 8999);
+        Assert.Equal([8999UL, 8996], newest.Select(e => e.EventId));
         Assert.All(newest, e => Assert.Equal("hb", e.Cells[0].GetUtf8String()));
-        var oldest = Ok(EventSegmentReader.LookupRange(_files, path, header, schema, 0, "ha", 8100, 8200, 3, _bodies));
-        Assert.Equal([8101L, 8104, 8107], oldest.Take(3).Select(e => e.TimestampUnixNanos));
+        var oldest = Ok(EventSegmentReader.LookupRange(_files, path, header, schema, 0, "ha", 8100, 9300, 3, _bodies));
+        Assert.Equal([8101L, 8104, 8107], oldest.Select(e => e.TimestampUnixNanos));
 
         var disk = Ok(EventSegmentReader.Search(_files, path, header, schema, 1, "full DISK", 10, _bodies));
         Assert.Equal(9000UL, Assert.Single(disk).EventId);
@@ -37,6 +37,7 @@ public sealed class SegmentTests : IDisposable
         Assert.Equal(new ulong[] { 890, 8900, 8910, 8920, 8930, 8940, 8950, 8960, 8970, 8980, 8990 }, grams.Select(h => h.EventId - 1).Order());
         var shortQuery = Ok(EventSegmentReader.Search(_files, path, header, schema, 2, "zz", 10000, _bodies));
         Assert.Equal(900, shortQuery.Count);
+        Assert.Equal(5, Ok(EventSegmentReader.Search(_files, path, header, schema, 2, "zz", 5, _bodies)).Count);
 
         var all = Ok(EventSegmentReader.LoadAll(_files, path, header, schema, _bodies));
         Assert.Equal(9000, all.Length);
