@@ -132,12 +132,12 @@ internal static class GranuleSkipCodec
             return false;
         }
 
-        if (BinaryPrimitives.ReadUInt32LittleEndian(bytes) != 1196643405u)
+        if (BinaryPrimitives.ReadUInt32LittleEndian(bytes) != TimeSegmentLimits.SegmentMagic)
         {
             return false;
         }
 
-        return BinaryPrimitives.ReadUInt16LittleEndian(bytes.Slice(4, 2)) == 5;
+        return BinaryPrimitives.ReadUInt16LittleEndian(bytes.Slice(4, 2)) == TimeSegmentLimits.SegmentFormatVersion;
     }
 
     public static byte[] Encode(
@@ -155,13 +155,13 @@ internal static class GranuleSkipCodec
         // flushed.
         using (var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, true))
         {
-            writer.Write(1196643405u);
-            writer.Write((ushort)5);
+            writer.Write(TimeSegmentLimits.SegmentMagic);
+            writer.Write(TimeSegmentLimits.SegmentFormatVersion);
             writer.Write(timeStart);
             writer.Write(timeEnd);
             writer.Write(rowCount);
             // The granule size is fixed at 8192 rows, and Decode rejects any other value.
-            writer.Write(8192);
+            writer.Write(TimeSegmentLimits.GranuleRowCount);
             writer.Write(granules.Length);
             writer.Write(kinds.Length);
 
@@ -196,12 +196,12 @@ internal static class GranuleSkipCodec
             return Result.Error<GranuleSkipBlock>(TimeErrors.Format("Skip block CRC mismatch."));
         }
 
-        if (BinaryPrimitives.ReadUInt32LittleEndian(body) != 1196643405u)
+        if (BinaryPrimitives.ReadUInt32LittleEndian(body) != TimeSegmentLimits.SegmentMagic)
         {
             return Result.Error<GranuleSkipBlock>(TimeErrors.Format("Skip block magic mismatch."));
         }
 
-        if (BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(4, 2)) != 5)
+        if (BinaryPrimitives.ReadUInt16LittleEndian(body.Slice(4, 2)) != TimeSegmentLimits.SegmentFormatVersion)
         {
             return Result.Error<GranuleSkipBlock>(TimeErrors.Format("Skip block version is not 5."));
         }
@@ -210,7 +210,7 @@ internal static class GranuleSkipCodec
         var granuleRows = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(26, 4));
         var granuleCount = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(30, 4));
         var columnCount = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(34, 4));
-        if (rowCount < 0 || granuleRows != 8192)
+        if (rowCount < 0 || granuleRows != TimeSegmentLimits.GranuleRowCount)
         {
             return Result.Error<GranuleSkipBlock>(TimeErrors.Format("Skip block granule size is invalid."));
         }
@@ -352,7 +352,7 @@ internal static class GranuleSkipCodec
         var rowCount = reader.ReadInt32();
         var crc = reader.ReadUInt32();
         // A granule holds at most one granule size of rows, so 0 to 8192 is the valid range.
-        if (rowCount < 0 || rowCount > 8192)
+        if (rowCount < 0 || rowCount > TimeSegmentLimits.GranuleRowCount)
         {
             return Result.Error<GranuleSkipBlock.Granule>(
                 TimeErrors.Format("Skip block granule row count is invalid."));

@@ -20,8 +20,8 @@ internal static class EventSegmentCodec
         var rows = events.OrderBy(e => e.TimestampUnixNanos).ThenBy(e => e.EventId).ToArray();
         using var body = new MemoryStream();
         using var writer = new BinaryWriter(body, Encoding.UTF8, leaveOpen: true);
-        writer.Write(1196643405u);
-        writer.Write((ushort)1);
+        writer.Write(TimeSegmentLimits.SegmentMagic);
+        writer.Write(TimeSegmentLimits.LegacySegmentFormatVersion);
         long minimum = rows.Length == 0 ? 0 : rows.Min(e => e.TimestampUnixNanos);
         // maximum is written as an exclusive bound, one past the latest timestamp. Both bounds are
         // 0 for an empty segment.
@@ -64,7 +64,7 @@ internal static class EventSegmentCodec
         {
             using var stream = new MemoryStream(body.ToArray());
             using var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true);
-            if (reader.ReadUInt32() != 1196643405u) return Result.Error<WideEventRecord[]>(TimeErrors.Format("Event segment magic mismatch."));
+            if (reader.ReadUInt32() != TimeSegmentLimits.SegmentMagic) return Result.Error<WideEventRecord[]>(TimeErrors.Format("Event segment magic mismatch."));
             // The version and time bounds are skipped without being checked. The rows themselves
             // carry their own timestamps.
             _ = reader.ReadUInt16(); _ = reader.ReadInt64(); _ = reader.ReadInt64();

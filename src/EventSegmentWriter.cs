@@ -16,13 +16,13 @@ internal static class EventSegmentWriter
         (long fromInclusive, long toExclusive) = Bounds(ordered);
         // Ceiling division into chunks of 8192 rows: 20000 rows give 3 granules of 8192, 8192 and
         // 3616; no rows give no granules.
-        int granules = ordered.Length == 0 ? 0 : ((ordered.Length - 1) / 8192) + 1;
+        int granules = ordered.Length == 0 ? 0 : ((ordered.Length - 1) / TimeSegmentLimits.GranuleRowCount) + 1;
         byte[][] bodies = new byte[granules][];
         GranuleSkipBlock.Granule[] blocks = new GranuleSkipBlock.Granule[granules];
         for (int index = 0; index < granules; index++)
         {
-            int start = index * 8192;
-            int count = Math.Min(8192, ordered.Length - start);
+            int start = index * TimeSegmentLimits.GranuleRowCount;
+            int count = Math.Min(TimeSegmentLimits.GranuleRowCount, ordered.Length - start);
             WideEventRecord[] part = ordered[start..(start + count)];
             bodies[index] = EventSegmentCodec.Encode(schema, part);
             blocks[index] = new GranuleSkipBlock.Granule(count, LorrovexIeeeCrc32.Compute(bodies[index]), Stats(schema, kinds, part));

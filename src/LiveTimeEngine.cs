@@ -138,7 +138,7 @@ internal sealed class LiveTimeEngine
     /// row, the UTF-8 series keys, and 16 bytes per event for event tables.
     /// </summary>
     public long ActivePartitionBytes =>
-        _residentRows * 24L +
+        _residentRows * TimeSegmentLimits.MetricRowBytes +
         ResidentSeriesKeyBytes() +
         TotalEventCount * 16L;
 

@@ -19,8 +19,8 @@ internal static class MetricGranuleCodec
     {
         // Each row is a series id, a timestamp and the raw bits of the value, 8 bytes each; 3 rows
         // give 10 + 72 = 82 bytes before the CRC.
-        var bytes = new byte[HeaderBytes + rows.Length * 24];
-        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0, 4), 0x5247544d);
+        var bytes = new byte[HeaderBytes + rows.Length * TimeSegmentLimits.MetricRowBytes];
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0, 4), TimeSegmentLimits.GranuleMagic);
         // Bytes 4-5 hold the format version; Decode skips them and checks only magic, row count
         // and length.
         BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), 1);
@@ -39,7 +39,7 @@ internal static class MetricGranuleCodec
                 bytes.AsSpan(position + 16, 8),
                 BitConverter.DoubleToInt64Bits(row.Value));
 
-            position += 24;
+            position += TimeSegmentLimits.MetricRowBytes;
         }
 
         return WithCrc(bytes);
@@ -57,17 +57,17 @@ internal static class MetricGranuleCodec
         if (LorrovexIeeeCrc32.Compute(body) != expectedCrc)
             return Result.Error<MetricSegmentCodec.Row[]>(TimeErrors.Format("Metric granule CRC mismatch."));
 
-        if (BinaryPrimitives.ReadUInt32LittleEndian(body[..4]) != 0x5247544d)
+        if (BinaryPrimitives.ReadUInt32LittleEndian(body[..4]) != TimeSegmentLimits.GranuleMagic)
             return Result.Error<MetricSegmentCodec.Row[]>(TimeErrors.Format("Metric granule magic mismatch."));
 
         var rowCount = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(6, 4));
         // The upper bound matches the writer's 8192 rows per granule and keeps rowCount * 24 from
         // overflowing.
-        if (rowCount is < 0 or > 8192)
+        if (rowCount is < 0 or > TimeSegmentLimits.GranuleRowCount)
             return Result.Error<MetricSegmentCodec.Row[]>(TimeErrors.Format("Metric granule row count is invalid."));
 
         // The body must hold exactly the declared rows; trailing or missing bytes are rejected.
-        if (HeaderBytes + rowCount * 24 != body.Length)
+        if (HeaderBytes + rowCount * TimeSegmentLimits.MetricRowBytes != body.Length)
             return Result.Error<MetricSegmentCodec.Row[]>(TimeErrors.Format("Metric granule length does not match its row count."));
 
         var rows = new MetricSegmentCodec.Row[rowCount];
@@ -81,7 +81,7 @@ internal static class MetricGranuleCodec
                     body.Slice(position + 16, 8)));
 
             rows[index] = new MetricSegmentCodec.Row(seriesId, timestamp, value);
-            position += 24;
+            position += TimeSegmentLimits.MetricRowBytes;
         }
 
         return Result.Success<MetricSegmentCodec.Row[]>(rows);

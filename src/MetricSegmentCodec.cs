@@ -44,9 +44,9 @@ internal static class MetricSegmentCodec
             maximum++;
         }
 
-        var bytes = new byte[HeaderBytes + ordered.Length * 24];
-        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0, 4), 0x4753544d);
-        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), 1);
+        var bytes = new byte[HeaderBytes + ordered.Length * TimeSegmentLimits.MetricRowBytes];
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(0, 4), TimeSegmentLimits.SegmentMagic);
+        BinaryPrimitives.WriteUInt16LittleEndian(bytes.AsSpan(4, 2), TimeSegmentLimits.LegacySegmentFormatVersion);
         BinaryPrimitives.WriteInt64LittleEndian(bytes.AsSpan(6, 8), minimum);
         BinaryPrimitives.WriteInt64LittleEndian(bytes.AsSpan(14, 8), maximum);
         BinaryPrimitives.WriteInt32LittleEndian(bytes.AsSpan(22, 4), ordered.Length);
@@ -62,7 +62,7 @@ internal static class MetricSegmentCodec
                 bytes.AsSpan(position + 16, 8),
                 BitConverter.DoubleToInt64Bits(row.Value));
 
-            position += 24;
+            position += TimeSegmentLimits.MetricRowBytes;
         }
         return WithCrc(bytes);
     }
@@ -77,13 +77,13 @@ internal static class MetricSegmentCodec
         if (LorrovexIeeeCrc32.Compute(body) != expectedCrc)
             return Result.Error<Row[]>(TimeErrors.Format("Metric segment CRC mismatch."));
 
-        if (BinaryPrimitives.ReadUInt32LittleEndian(body[..4]) != 0x4753544d)
+        if (BinaryPrimitives.ReadUInt32LittleEndian(body[..4]) != TimeSegmentLimits.SegmentMagic)
             return Result.Error<Row[]>(TimeErrors.Format("Metric segment magic mismatch."));
 
         var rowCount = BinaryPrimitives.ReadInt32LittleEndian(body.Slice(22, 4));
         // A negative count or a length other than 26 + rowCount * 24 is rejected; a very large
         // count can overflow the product and fail this check instead of throwing.
-        if (rowCount < 0 || HeaderBytes + rowCount * 24 != body.Length)
+        if (rowCount < 0 || HeaderBytes + rowCount * TimeSegmentLimits.MetricRowBytes != body.Length)
             return Result.Error<Row[]>(TimeErrors.Format("Metric segment length does not match its row count."));
 
         var rows = new Row[rowCount];
@@ -97,7 +97,7 @@ internal static class MetricSegmentCodec
                     body.Slice(position + 16, 8)));
 
             rows[index] = new Row(seriesId, timestamp, value);
-            position += 24;
+            position += TimeSegmentLimits.MetricRowBytes;
         }
         return Result.Success<Row[]>(rows);
     }

@@ -35,8 +35,8 @@ internal static partial class MetricSegmentWriter
         {
             // Granules hold 8192 rows each, the last holding the rest: 20000 rows give 8192, 8192
             // and 3616.
-            var start = index * 8192;
-            var length = Math.Min(8192, ordered.Length - start);
+            var start = index * TimeSegmentLimits.GranuleRowCount;
+            var length = Math.Min(TimeSegmentLimits.GranuleRowCount, ordered.Length - start);
             granuleBytes[index] = MetricGranuleCodec.Encode(ordered.AsSpan(start, length));
             metadata[index] = new GranuleSkipBlock.Granule(
                 length,
@@ -56,7 +56,7 @@ internal static partial class MetricSegmentWriter
     /// <summary>
     /// Ceiling division: 8192 rows give 1 granule, 8193 give 2, and 0 give none.
     /// </summary>
-    private static int GranuleCount(int rows) => rows == 0 ? 0 : (rows - 1) / 8192 + 1;
+    private static int GranuleCount(int rows) => rows == 0 ? 0 : (rows - 1) / TimeSegmentLimits.GranuleRowCount + 1;
     private static (long Minimum, long Maximum) Bounds(MetricSegmentCodec.Row[] ordered)
     {
         if (ordered.Length == 0) return (0, 0);

@@ -55,7 +55,7 @@ internal sealed class SegmentBodyCache
         _granules = image!.Granules.Length;
 
         // Oversized selections are readable but deliberately not retained.
-        if (bytes!.Length > 32L * 1024 * 1024)
+        if (bytes!.Length > TimeSegmentLimits.SegmentBodyCacheBytes)
         {
             _releaseAfterRead = true;
             return Result.Success(headerPath);

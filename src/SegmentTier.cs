@@ -9,7 +9,7 @@ internal sealed class SegmentTier : System.IDisposable
     /// <summary>
     /// One day in nanoseconds: 86,400 s × 1,000,000,000.
     /// </summary>
-    private const long DefaultHotWindow = 86_400_000_000_000L;
+    private const long DefaultHotWindow = TimeSegmentLimits.LocalHotWindowNanos;
 
     private readonly LorrovexWire.IO.IFileAccessPort _files;
     private readonly string _primaryPath;

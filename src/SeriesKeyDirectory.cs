@@ -19,18 +19,18 @@ internal sealed class SeriesKeyDirectory
     /// Ids 1..64 share page 0, ids 65..128 page 1; a catalog value of zero or less falls back to
     /// this.
     /// </summary>
-    private const int DefaultKeysPerPage = 64;
+    private const int DefaultKeysPerPage = TimeSegmentLimits.SeriesKeysPerPage;
 
     /// <summary>
     /// Bucket ids are a CRC modulo this count and are stored as ushort, so the count must stay at
     /// or under 65536.
     /// </summary>
-    private const int DefaultBucketCount = 256;
+    private const int DefaultBucketCount = TimeSegmentLimits.SeriesKeyBucketCount;
 
     /// <summary>
     /// Used when the constructor receives a budget of zero or less.
     /// </summary>
-    private const int DefaultCacheBudgetBytes = 32 * 1024 * 1024;
+    private const int DefaultCacheBudgetBytes = TimeSegmentLimits.SeriesKeyCacheBudgetBytes;
 
     private readonly IFileAccessPort _files;
     private readonly string _primaryPath;

@@ -24,15 +24,17 @@ internal static class TimeCatalogV4Codec
         {
             // Any format version other than 5 is written as 4, and only version 5 carries segment
             // locators.
-            var version = state.FormatVersion == 5 ? (ushort)5 : (ushort)4;
-            writer.Write(1297369421u);
+            var version = state.FormatVersion == TimeSegmentLimits.CatalogLocatorFormatVersion
+                ? TimeSegmentLimits.CatalogLocatorFormatVersion
+                : TimeSegmentLimits.CatalogFormatVersion;
+            writer.Write(TimeFormatConstants.PrimaryMagic);
             writer.Write(version);
             writer.Write(state.NextSeriesId);
             writer.Write(state.NextSegmentId);
             WriteSeries(writer, state);
             writer.Write(state.NextEventTableId);
             WriteEventTables(writer, state.EventTables);
-            WriteSegments(writer, state.Segments, version == 5);
+            WriteSegments(writer, state.Segments, version == TimeSegmentLimits.CatalogLocatorFormatVersion);
         }
 
         var body = ms.ToArray();
@@ -64,7 +66,7 @@ internal static class TimeCatalogV4Codec
                 return Result.Error<TimePrimaryState>(error);
             }
 
-            var segments = ReadSegments(reader, version == 5);
+            var segments = ReadSegments(reader, version == TimeSegmentLimits.CatalogLocatorFormatVersion);
             if (!segments.IsSuccess(out var rows, out error))
             {
                 return Result.Error<TimePrimaryState>(error);
@@ -98,8 +100,8 @@ internal static class TimeCatalogV4Codec
         writer.Write(state.RegisteredSeriesCount);
         // Zero or negative settings fall back to 64 keys per page and 256 buckets so the reader's
         // positive range checks pass.
-        writer.Write(state.KeysPerPage > 0 ? state.KeysPerPage : 64);
-        writer.Write(state.KeyBucketCount > 0 ? state.KeyBucketCount : 256);
+        writer.Write(state.KeysPerPage > 0 ? state.KeysPerPage : TimeSegmentLimits.SeriesKeysPerPage);
+        writer.Write(state.KeyBucketCount > 0 ? state.KeyBucketCount : TimeSegmentLimits.SeriesKeyBucketCount);
         writer.Write(state.UsedKeyBuckets.Length);
         foreach (var bucket in state.UsedKeyBuckets)
         {

@@ -15,8 +15,8 @@ internal sealed class TimeColumnarStore
     /// Kind byte stored in each catalog entry. Metric segments always use scope 0, while event
     /// segments use the event table id as scope.
     /// </summary>
-    private const byte MetricSegmentKind = 1;
-    private const byte EventSegmentKind = 2;
+    private const byte MetricSegmentKind = TimeSegmentLimits.MetricKind;
+    private const byte EventSegmentKind = TimeSegmentLimits.EventKind;
 
     private readonly IFileAccessPort _files;
     private readonly string _primaryPath;
@@ -35,7 +35,7 @@ internal sealed class TimeColumnarStore
     private ulong _nextSegmentId = 1;
     private bool _holdCatalog;
     private long? _retentionCutoff;
-    public ushort PrimaryFormatVersion { get; private set; } = 3;
+    public ushort PrimaryFormatVersion { get; private set; } = TimeFormatConstants.PrimaryFormatVersion;
 
     /// <summary>
     /// Zero or negative budget and window values fall back to defaults. The flush delegate defaults
@@ -63,9 +63,9 @@ internal sealed class TimeColumnarStore
         _keys = new SeriesKeyDirectory(files, primaryPath, _flush, cacheBudgetBytes);
         // The default budget is 32 MiB (32 × 1024 × 1024 = 33,554,432 bytes) of estimated active
         // row bytes.
-        _budgetBytes = budgetBytes > 0 ? budgetBytes : 33_554_432;
+        _budgetBytes = budgetBytes > 0 ? budgetBytes : TimeSegmentLimits.ActivePartitionBudgetBytes;
         // The default window is one hour in nanoseconds (3,600 × 1,000,000,000).
-        _windowNanos = windowNanos > 0 ? windowNanos : 3_600_000_000_000L;
+        _windowNanos = windowNanos > 0 ? windowNanos : TimeSegmentLimits.ActivePartitionWindowNanos;
         // The tier receives PublishCatalog so it can republish the catalog when it changes where a
         // segment lives.
         _tier = new SegmentTier(files, primaryPath, objectStore, hotWindowNanos, tierClock, PublishCatalog);
@@ -586,8 +586,8 @@ internal sealed class TimeColumnarStore
     /// written.
     /// </summary>
     private ushort CatalogVersion() => _segments.Exists(segment => !string.IsNullOrEmpty(segment.Locator))
-        ? (ushort)5
-        : (ushort)4;
+        ? TimeSegmentLimits.CatalogLocatorFormatVersion
+        : TimeSegmentLimits.CatalogFormatVersion;
 
     public void Dispose() => _tier.Dispose();
 
@@ -844,7 +844,7 @@ internal sealed class TimeColumnarStore
         // Each sample is estimated at 24 bytes (series id, timestamp and value, 8 bytes each). The
         // estimate is capped at int.MaxValue. For example, the 32 MiB default is exceeded above
         // 1,398,101 samples.
-        long estimatedBytes = Engine.ActiveSampleRows * 24;
+        long estimatedBytes = Engine.ActiveSampleRows * TimeSegmentLimits.MetricRowBytes;
         return ShouldSeal(
             estimatedBytes >= int.MaxValue ? int.MaxValue : (int)estimatedBytes,
             Engine.ActiveSampleMin,

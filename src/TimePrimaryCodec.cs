@@ -27,9 +27,9 @@ internal static class TimePrimaryCodec
     /// </summary>
     private const int MinimumBodyBytes = 18;
 
-    private const uint CatalogMagic = 0x4D54494D;
+    private const uint CatalogMagic = TimeFormatConstants.PrimaryMagic;
 
-    private const ushort LegacyFormatVersion = 3;
+    private const ushort LegacyFormatVersion = TimeFormatConstants.PrimaryFormatVersion;
 
     private const int MaximumSeriesCount = 50_000_000;
 

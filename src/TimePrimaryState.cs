@@ -9,7 +9,7 @@ internal sealed class TimePrimaryState
     /// Defaults match the legacy layout; segment and key fields keep their defaults when a version
     /// 3 catalog is decoded.
     /// </summary>
-    public ushort FormatVersion { get; init; } = 3;
+    public ushort FormatVersion { get; init; } = TimeFormatConstants.PrimaryFormatVersion;
 
     public required ulong NextSeriesId { get; init; }
 
