@@ -553,7 +553,7 @@ internal sealed class EventTableShard
                 continue;
             }
 
-            // Only String and JsonString cells are indexed; nulls and other wire types are
+            // Only String and Json cells are indexed; nulls and other wire types are
             // skipped, so those rows cannot be found by lookup or search.
             if (!TryGetString(record.Cells[fieldOrdinal], out var text) || text is null)
             {

@@ -7,7 +7,7 @@ using Robotico.Result.Errors;
 namespace SelroRo.Storage;
 
 /// <summary>
-/// Owns the durable <see cref="SeriesKey"/> data of a car: fixed pages holding
+/// Owns the durable <see cref="SeriesKey"/> data of a store: fixed pages holding
 /// id-ordered (id ↔ key) rows, and bucket files holding just the CRC↔id
 /// refs. Keys are resolved with one page read and one bucket read after a small
 /// CRC index is loaded lazily. A bounded LRU cache holds the page bytes
@@ -73,7 +73,7 @@ internal sealed class SeriesKeyDirectory
 
     public long DurableCount => _durableCount;
 
-    /// <summary>Bytes currently held by the page cache for this car.</summary>
+    /// <summary>Bytes currently held by the page cache for this store.</summary>
     public int CachedBytes => _cachedBytes;
 
     /// <summary>Approximate bytes held by the lazily-loaded CRC index.</summary>
@@ -268,7 +268,7 @@ internal sealed class SeriesKeyDirectory
     }
 
     /// <summary>
-    /// Copies every present key page and bucket file (named in the car's
+    /// Copies every present key page and bucket file (named in the store's
     /// layout) under the backup root.
     /// </summary>
     public void CopyToBackup(string backupRoot)
@@ -288,7 +288,7 @@ internal sealed class SeriesKeyDirectory
     }
 
     /// <summary>
-    /// Copies the car's key files from a backup directory into the car,
+    /// Copies the store's key files from a backup directory into the store,
     /// driven by the primary's catalog.
     /// </summary>
     public static void CopyFromBackup(IFileAccessPort files, string backupRoot, string primaryPath, TimePrimaryState catalog)
@@ -300,7 +300,7 @@ internal sealed class SeriesKeyDirectory
 
         var keysPerPage = catalog.KeysPerPage > 0 ? catalog.KeysPerPage : DefaultKeysPerPage;
         // Recomputes PageCount from the catalog alone, because this runs before any directory is
-        // bound to the car.
+        // bound to the store.
         var pages = (catalog.RegisteredSeriesCount - 1) / keysPerPage + 1;
         for (var page = 0L; page < pages; page++)
         {

@@ -6,7 +6,7 @@ namespace SelroRo.Storage;
 
 /// <summary>
 /// Shared <c>[magic u32][body][CRC-32 of everything before it]</c> framing for
-/// the per-car key files (pages and buckets).
+/// the series key files (pages and buckets).
 /// </summary>
 internal static class SeriesKeyFileCodec
 {
