@@ -4,6 +4,7 @@ using System.Text;
 using LorrovexWire;
 using LorrovexWire.Hashing;
 using Robotico.Result;
+using Robotico.Result.Errors;
 
 namespace SelroRo.Storage;
 
@@ -364,7 +365,7 @@ internal static partial class EventSegmentAccess
         return count;
     }
 
-    private static bool IsInverted(EventTableSchema schema, ushort ordinal, out Robotico.Result.Errors.IError? error)
+    private static bool IsInverted(EventTableSchema schema, ushort ordinal, out IError? error)
     {
         if (ordinal >= schema.Fields.Length || schema.Fields[ordinal].IndexKind != EventFieldIndexKind.Inverted)
         {
@@ -375,7 +376,7 @@ internal static partial class EventSegmentAccess
         return true;
     }
 
-    private static bool IsText(EventTableSchema schema, ushort ordinal, out Robotico.Result.Errors.IError? error)
+    private static bool IsText(EventTableSchema schema, ushort ordinal, out IError? error)
     {
         if (ordinal >= schema.Fields.Length || schema.Fields[ordinal].IndexKind is not (EventFieldIndexKind.FullText or EventFieldIndexKind.Ngram))
         {

@@ -1,11 +1,13 @@
 namespace SelroRo.Storage;
 
+using LorrovexWire.Hashing;
+using LorrovexWire.IO;
 using Robotico.Result;
 
 internal static class EventSegmentReader
 {
     public static Result<IReadOnlyList<WideEventRecord>> QueryRange(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string segmentPath,
         byte[] header,
         EventTableSchema schema,
@@ -36,7 +38,7 @@ internal static class EventSegmentReader
     }
 
     public static Result<IReadOnlyList<WideEventRecord>> Lookup(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string segmentPath,
         byte[] header,
         EventTableSchema schema,
@@ -51,7 +53,7 @@ internal static class EventSegmentReader
     }
 
     public static Result<IReadOnlyList<WideEventRecord>> LookupRange(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string segmentPath,
         byte[] header,
         EventTableSchema schema,
@@ -68,7 +70,7 @@ internal static class EventSegmentReader
     }
 
     public static Result<IReadOnlyList<EventSearchHit>> Search(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string segmentPath,
         byte[] header,
         EventTableSchema schema,
@@ -98,7 +100,7 @@ internal static class EventSegmentReader
         return Result.Success<IReadOnlyList<EventSearchHit>>(hits.OrderByDescending(static h => h.TimestampUnixNanos).ThenByDescending(static h => h.EventId).Take(limit).ToArray());
     }
 
-    public static Result<WideEventRecord[]> LoadAll(LorrovexWire.IO.IFileAccessPort files, string segmentPath, byte[] header, EventTableSchema schema, SegmentByteTracker bodies)
+    public static Result<WideEventRecord[]> LoadAll(IFileAccessPort files, string segmentPath, byte[] header, EventTableSchema schema, SegmentByteTracker bodies)
     {
         // Older layouts decode straight from the header bytes.
         if (!GranuleSkipCodec.IsVersion5(header)) return EventSegmentCodec.Decode(schema, header);
@@ -122,7 +124,7 @@ internal static class EventSegmentReader
     /// consecutive time spans, so a newest-first lookup puts each later granule's rows ahead.
     /// </summary>
     private static Result<IReadOnlyList<WideEventRecord>> ReadText(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string segmentPath,
         byte[] header,
         EventTableSchema schema,
@@ -152,12 +154,12 @@ internal static class EventSegmentReader
         return Result.Success<IReadOnlyList<WideEventRecord>>(rows.Take(limit).ToArray());
     }
 
-    private static Result<T> ReadBody<T>(LorrovexWire.IO.IFileAccessPort files, string segmentPath, GranuleSkipBlock block, int index, SegmentByteTracker bodies, Func<byte[], Result<T>> use)
+    private static Result<T> ReadBody<T>(IFileAccessPort files, string segmentPath, GranuleSkipBlock block, int index, SegmentByteTracker bodies, Func<byte[], Result<T>> use)
     {
         using SegmentByteTracker.Lease loaded = bodies.Read(files, TimeSegmentPaths.GranulePath(segmentPath, index));
         // The body is checked against the CRC stored in the header before any decoding, so a
         // damaged granule file yields an error instead of bad rows.
-        if (LorrovexWire.Hashing.LorrovexIeeeCrc32.Compute(loaded.Bytes) != block.Granules[index].Crc32)
+        if (LorrovexIeeeCrc32.Compute(loaded.Bytes) != block.Granules[index].Crc32)
         {
             return Result.Error<T>(TimeErrors.Format("Event granule CRC mismatch."));
         }

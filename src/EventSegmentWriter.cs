@@ -1,5 +1,6 @@
 namespace SelroRo.Storage;
 
+using System.Collections.Immutable;
 using LorrovexWire;
 using LorrovexWire.Hashing;
 
@@ -73,7 +74,7 @@ internal static class EventSegmentWriter
         for (int index = 0; index < schema.Fields.Length; index++) AddCell(columns[index + 1], record.Cells, index);
     }
 
-    private static void AddCell(ColumnAccumulator column, System.Collections.Immutable.ImmutableArray<LorrovexCellValue> cells, int index)
+    private static void AddCell(ColumnAccumulator column, ImmutableArray<LorrovexCellValue> cells, int index)
     {
         // Records with fewer cells than the schema, and null cells, add nothing to that column's
         // statistics.

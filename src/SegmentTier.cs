@@ -1,33 +1,36 @@
+using LorrovexWire.IO;
+using Robotico.Result;
+
 namespace SelroRo.Storage;
 
 /// <summary>
 /// Moves segments older than the hot window to the object store. The local file is deleted only
 /// after the new locator has been published.
 /// </summary>
-internal sealed class SegmentTier : System.IDisposable
+internal sealed class SegmentTier : IDisposable
 {
     /// <summary>
     /// One day in nanoseconds: 86,400 s × 1,000,000,000.
     /// </summary>
     private const long DefaultHotWindow = TimeSegmentLimits.LocalHotWindowNanos;
 
-    private readonly LorrovexWire.IO.IFileAccessPort _files;
+    private readonly IFileAccessPort _files;
     private readonly string _primaryPath;
     private readonly ITimeSegmentStore _objects;
     private readonly SegmentBodyCache _cache;
-    private readonly System.Func<Robotico.Result.Result> _publish;
-    private readonly System.Func<long> _now;
+    private readonly Func<Result> _publish;
+    private readonly Func<long> _now;
     private readonly long _hotWindowNanos;
 
     private bool _disposed;
 
     public SegmentTier(
-        LorrovexWire.IO.IFileAccessPort files,
+        IFileAccessPort files,
         string primaryPath,
         ITimeSegmentStore objects,
         long hotWindowNanos,
-        System.Func<long> now,
-        System.Func<Robotico.Result.Result> publish)
+        Func<long> now,
+        Func<Result> publish)
     {
         _files = files;
         _primaryPath = primaryPath;
@@ -44,10 +47,10 @@ internal sealed class SegmentTier : System.IDisposable
 
     public int ResidentBytes => _cache?.ResidentBytes ?? 0;
 
-    public Robotico.Result.Result Commit(SegmentCatalogEntry entry, SegmentImage image)
+    public Result Commit(SegmentCatalogEntry entry, SegmentImage image)
     {
         if (!Due(entry))
-            return Robotico.Result.Result.Success();
+            return Result.Success();
         var key = SegmentObjectCodec.ObjectKey(entry.SegmentId);
         // Drop any cached body before the object under this key is replaced.
         _cache?.Invalidate(key);
@@ -55,7 +58,7 @@ internal sealed class SegmentTier : System.IDisposable
         // A failed upload leaves the locator empty and the file on disk, so the segment stays due
         // for a later pass.
         if (put.IsError(out _))
-            return Robotico.Result.Result.Success();
+            return Result.Success();
         // The locator is set before publishing so that the published catalog contains it.
         entry.Locator = key;
         var published = _publish();
@@ -63,7 +66,7 @@ internal sealed class SegmentTier : System.IDisposable
         {
             // Clearing the locator keeps the segment due and its local file in place.
             entry.Locator = null;
-            return Robotico.Result.Result.Error(
+            return Result.Error(
                 TimeErrors.Io("Object locator was not made durable."));
         }
 
@@ -73,17 +76,17 @@ internal sealed class SegmentTier : System.IDisposable
             _files,
             TimeSegmentPaths.File(_primaryPath, entry.FileName),
             image.Granules.Length);
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
     /// <summary>
     /// Skips segments whose local file cannot be read, and stops at the first commit error.
     /// </summary>
-    public Robotico.Result.Result TierOutstanding(
-        System.Collections.Generic.IReadOnlyList<SegmentCatalogEntry> segments)
+    public Result TierOutstanding(
+        IReadOnlyList<SegmentCatalogEntry> segments)
     {
         if (_objects is null)
-            return Robotico.Result.Result.Success();
+            return Result.Success();
         foreach (var entry in segments)
         {
             if (!Due(entry))
@@ -94,41 +97,41 @@ internal sealed class SegmentTier : System.IDisposable
                 continue;
             var commit = Commit(entry, image);
             if (commit.IsError(out var error))
-                return Robotico.Result.Result.Error(error);
+                return Result.Error(error);
         }
 
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
-    public Robotico.Result.Result<string> Locate(SegmentCatalogEntry entry)
+    public Result<string> Locate(SegmentCatalogEntry entry)
     {
         var path = TimeSegmentPaths.File(_primaryPath, entry.FileName);
         if (_files.FileExists(path))
-            return Robotico.Result.Result.Success(path);
+            return Result.Success(path);
         // A local file is always preferred; otherwise the body comes through the cache.
         if (string.IsNullOrEmpty(entry.Locator) || _cache is null)
-            return Robotico.Result.Result.Error<string>(
+            return Result.Error<string>(
                 TimeErrors.NotFound("Segment body is not local."));
         return _cache.Materialize(entry.Locator, entry.FileName);
     }
 
-    public Robotico.Result.Result RestoreLocal(SegmentCatalogEntry entry)
+    public Result RestoreLocal(SegmentCatalogEntry entry)
     {
         var path = TimeSegmentPaths.File(_primaryPath, entry.FileName);
         if (_files.FileExists(path))
-            return Robotico.Result.Result.Success();
+            return Result.Success();
         if (string.IsNullOrEmpty(entry.Locator) || _objects is null)
-            return Robotico.Result.Result.Error(
+            return Result.Error(
                 TimeErrors.NotFound("Segment body is not local."));
         var read = _objects.Get(entry.Locator);
         if (!read.IsSuccess(out var bytes, out var error))
-            return Robotico.Result.Result.Error(error);
+            return Result.Error(error);
         var decoded = SegmentObjectCodec.Decode(bytes);
         if (!decoded.IsSuccess(out var image, out error))
-            return Robotico.Result.Result.Error(error);
+            return Result.Error(error);
         // The locator stays set, so the restored segment is never tiered again.
         SegmentFileSet.Write(_files, path, image);
-        return Robotico.Result.Result.Success();
+        return Result.Success();
     }
 
     public void FinishRead() => _cache?.FinishRead();
@@ -138,7 +141,7 @@ internal sealed class SegmentTier : System.IDisposable
         if (_disposed)
             return;
         _disposed = true;
-        (_objects as System.IDisposable)?.Dispose();
+        (_objects as IDisposable)?.Dispose();
     }
 
     private bool Due(SegmentCatalogEntry entry)
@@ -156,5 +159,5 @@ internal sealed class SegmentTier : System.IDisposable
     /// Millisecond resolution, so the last six digits are always zero.
     /// </summary>
     private static long UtcNowNanos() =>
-        System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1_000_000L;
+        DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() * 1_000_000L;
 }

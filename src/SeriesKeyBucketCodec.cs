@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.IO;
+using System.Text;
+using Robotico.Result;
 
 namespace SelroRo.Storage;
 
@@ -20,9 +23,9 @@ internal static class SeriesKeyBucketCodec
 
     public static byte[] Encode(IReadOnlyList<SeriesKeyRef> refs)
     {
-        using var memory = new System.IO.MemoryStream();
-        using (var output = new System.IO.BinaryWriter(
-            memory, System.Text.Encoding.UTF8, leaveOpen: true))
+        using var memory = new MemoryStream();
+        using (var output = new BinaryWriter(
+            memory, Encoding.UTF8, leaveOpen: true))
         {
             output.Write(Magic);
             output.Write(refs.Count);
@@ -38,39 +41,39 @@ internal static class SeriesKeyBucketCodec
         return SeriesKeyFileCodec.WithCrc(memory.ToArray());
     }
 
-    public static Robotico.Result.Result<SeriesKeyRef[]> Decode(byte[] bytes)
+    public static Result<SeriesKeyRef[]> Decode(byte[] bytes)
     {
         // The checksum and magic are handled by TryUnwrap before any parsing.
         if (!SeriesKeyFileCodec.TryUnwrap(bytes, Magic, out var body, out var error))
-            return Robotico.Result.Result.Error<SeriesKeyRef[]>(error);
+            return Result.Error<SeriesKeyRef[]>(error);
         try
         {
             return ReadRefs(body);
         }
         catch (Exception exception)
-            when (exception is System.IO.EndOfStreamException
-                       or System.IO.IOException
-                       or System.ArgumentException)
+            when (exception is EndOfStreamException
+                       or IOException
+                       or ArgumentException)
         {
-            return Robotico.Result.Result.Error<SeriesKeyRef[]>(
+            return Result.Error<SeriesKeyRef[]>(
                 TimeErrors.Format(exception.Message));
         }
     }
 
-    private static Robotico.Result.Result<SeriesKeyRef[]> ReadRefs(byte[] body)
+    private static Result<SeriesKeyRef[]> ReadRefs(byte[] body)
     {
-        using var memory = new System.IO.MemoryStream(body, writable: false);
-        using var input = new System.IO.BinaryReader(
-            memory, System.Text.Encoding.UTF8, leaveOpen: false);
+        using var memory = new MemoryStream(body, writable: false);
+        using var input = new BinaryReader(
+            memory, Encoding.UTF8, leaveOpen: false);
         // The magic was already passed to TryUnwrap; here it is only skipped.
         _ = input.ReadUInt32();
         var count = input.ReadInt32();
         if (count < 0 || count > MaxRefs)
-            return Robotico.Result.Result.Error<SeriesKeyRef[]>(
+            return Result.Error<SeriesKeyRef[]>(
                 TimeErrors.Format("Invalid series key bucket count."));
         var refs = new SeriesKeyRef[count];
         for (var index = 0; index < count; index++)
             refs[index] = new SeriesKeyRef(input.ReadUInt32(), input.ReadUInt64());
-        return Robotico.Result.Result.Success(refs);
+        return Result.Success(refs);
     }
 }

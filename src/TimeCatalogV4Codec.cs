@@ -1,3 +1,4 @@
+using LorrovexWire;
 using LorrovexWire.Hashing;
 using Robotico.Result;
 using Robotico.Result.Errors;
@@ -229,7 +230,7 @@ internal static class TimeCatalogV4Codec
         {
             var name = reader.ReadString();
             // Enum values are cast without range checks, so unknown values pass through unchanged.
-            var wireType = (LorrovexWire.LorrovexWireType)reader.ReadUInt16();
+            var wireType = (LorrovexWireType)reader.ReadUInt16();
             var indexKind = (EventFieldIndexKind)reader.ReadByte();
             fields.Add(new EventFieldSpec(name, wireType, indexKind));
         }

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using SelroRo.Model;
+using LorrovexWire.Hashing;
 using LorrovexWire.IO;
 using Robotico.Result;
 using Robotico.Result.Errors;
@@ -943,7 +944,7 @@ internal sealed class TimeColumnarStore
         SegmentCatalogEntry entry = new()
         {
             SegmentId = segmentId, Kind = kind, ScopeId = scopeId, TimeStartInclusive = timeStart, TimeEndExclusive = timeEnd,
-            RowCount = rowCount, FileName = file, Crc32 = LorrovexWire.Hashing.LorrovexIeeeCrc32.Compute(image.Header)
+            RowCount = rowCount, FileName = file, Crc32 = LorrovexIeeeCrc32.Compute(image.Header)
         };
         _segments.Add(entry);
         Result published = PublishSealedFrames();
@@ -979,7 +980,7 @@ internal sealed class TimeColumnarStore
         SegmentByteTracker.Lease lease = _bodies.Read(_files, path);
         // The check compares the checksum of the bytes read against the catalog's CRC. That CRC
         // was computed from the image header, so the file at this path holds the header.
-        if (LorrovexWire.Hashing.LorrovexIeeeCrc32.Compute(lease.Bytes) == segment.Crc32) return Result.Success((lease, path));
+        if (LorrovexIeeeCrc32.Compute(lease.Bytes) == segment.Crc32) return Result.Success((lease, path));
         lease.Dispose();
         return Result.Error<(SegmentByteTracker.Lease, string)>(TimeErrors.Format(mismatch));
     }
@@ -1080,7 +1081,7 @@ internal sealed class TimeColumnarStore
         SegmentFileSet.Write(_files, path, image);
         _segmentFileDurable = true;
         segment.RowCount = rows; segment.TimeStartInclusive = start; segment.TimeEndExclusive = end;
-        segment.Crc32 = LorrovexWire.Hashing.LorrovexIeeeCrc32.Compute(image.Header);
+        segment.Crc32 = LorrovexIeeeCrc32.Compute(image.Header);
         segment.Locator = null;
         // Granules beyond the new count are removed after the new image is written, so a shrinking
         // image leaves no stale granule files.

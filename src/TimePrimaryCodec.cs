@@ -3,7 +3,6 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using SelroRo.Storage;
 using LorrovexWire;
 using LorrovexWire.Hashing;
 using Robotico.Result;
@@ -276,7 +275,7 @@ internal static class TimePrimaryCodec
         {
             w.Write(evt.EventId);
             w.Write(evt.TimestampUnixNanos);
-            var body = LorrovexWire.LorrovexSlabV2Codec.TryEncodeRowBody(
+            var body = LorrovexSlabV2Codec.TryEncodeRowBody(
                 table.Schema.TypeDescriptor,
                 evt.Cells);
             if (!body.IsSuccess(out var bytes, out var error))
@@ -325,7 +324,7 @@ internal static class TimePrimaryCodec
             // short body.
             var body = r.ReadBytes(bodyLength);
 
-            var cellsResult = LorrovexWire.LorrovexSlabV2Codec.TryDecodeRowBody(
+            var cellsResult = LorrovexSlabV2Codec.TryDecodeRowBody(
                 schema.TypeDescriptor,
                 body);
             if (!cellsResult.IsSuccess(out var cells, out var error))
