@@ -14,9 +14,7 @@ internal sealed class SegmentByteTracker
 
     public Lease Read(IFileAccessPort files, string path)
     {
-        byte[] bytes = files.ReadAllBytes(path);
-        var lease = new Lease(this, bytes);
-        return lease;
+        return new Lease(this, files.ReadAllBytes(path));
     }
 
     internal sealed class Lease : IDisposable

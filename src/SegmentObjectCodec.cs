@@ -56,8 +56,7 @@ internal static class SegmentObjectCodec
             return Result.Error<SegmentImage>(TimeErrors.Format("Segment object is too short."));
         }
 
-        int checksumOffset = bytes.Length - 4;
-        uint expectedCrc = BinaryPrimitives.ReadUInt32LittleEndian(bytes.Slice(checksumOffset, bytes.Length - checksumOffset));
+        uint expectedCrc = BinaryPrimitives.ReadUInt32LittleEndian(bytes[^4..]);
         ReadOnlySpan<byte> body = bytes[..^4];
         // The checksum is checked before any field is parsed, so corrupt lengths usually fail
         // here.

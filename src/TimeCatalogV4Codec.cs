@@ -38,8 +38,7 @@ internal static class TimeCatalogV4Codec
             WriteSegments(writer, state.Segments, version == TimeSegmentLimits.CatalogLocatorFormatVersion);
         }
 
-        var body = ms.ToArray();
-        return WithCrc(body);
+        return WithCrc(ms.ToArray());
     }
 
     /// <summary>

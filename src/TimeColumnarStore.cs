@@ -181,7 +181,7 @@ internal sealed class TimeColumnarStore
     {
         // The series is made resident so the engine can take the sample. It stays resident after
         // ingest because it now holds an active sample.
-        Result prepared = PrepareResident(id, out bool temp);
+        Result prepared = PrepareResident(id, out _);
         if (prepared.IsError(out IError? pe)) return Result.Error(pe);
         Result active = Engine.TryAppend(id, timestampUnixNanos, value);
         if (active.IsError(out IError? ae)) return Result.Error(ae);
@@ -473,7 +473,7 @@ internal sealed class TimeColumnarStore
         // Tiering runs last, once the catalog and WAL are settled, and its error is not returned
         // to the caller.
         Result tiered = _tier.TierOutstanding(_segments);
-        if (tiered.IsError(out IError? tierError) && !_directoryDurable) _directoryDurable = true;
+        if (tiered.IsError(out _)) _directoryDurable = true;
         return Result.Success();
     }
 

@@ -506,7 +506,7 @@ internal sealed class TimeWal
         if (bytes[3] != (byte)TimeFormatConstants.PrimaryFormatVersion)
         {
             return Result.Error(TimeErrors.WalVersion(
-                $"Unsupported WAL version {bytes[3]}; expected {(ushort)TimeFormatConstants.PrimaryFormatVersion}."));
+                $"Unsupported WAL version {bytes[3]}; expected {TimeFormatConstants.PrimaryFormatVersion}."));
         }
 
         return Result.Success();

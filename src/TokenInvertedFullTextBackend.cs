@@ -71,7 +71,6 @@ internal sealed class TokenInvertedFullTextBackend : IFullTextSearchBackend
     public void ExportTexts(List<(int Row, string Text)> into)
     {
         // Token index does not retain raw per-row text.
-        _ = into.Count;
     }
 
     public void ImportTerm(string term, int[] rows)
